@@ -630,7 +630,13 @@ namespace Apricot.App
 
         public string Background { get; set; } = "";
         public HorizontalAlignment Alignment { get; set; }
-        public ObservableCollection<string> Steps { get; set; } = new ObservableCollection<string>();
+
+        private ObservableCollection<string> _steps = new ObservableCollection<string>();
+        public ObservableCollection<string> Steps
+        {
+            get => _steps;
+            set { _steps = value; Notify(nameof(Steps)); }
+        }
 
         private bool _isAnalyzing = false;
         public bool IsAnalyzing
