@@ -1,7 +1,9 @@
 // Stand-in for the product's server (see Program.cs). The licence and trial routes always refuse:
-// it makes no key and no trial. The chat route builds its reply from the request alone.
+// it makes no key and no trial. The chat route builds its reply from the request alone, and
+// /update/ serves a folder named on the command line.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.FileProviders;
 
 namespace ApricotServer;
 
@@ -12,6 +14,17 @@ public static class StandInServer
     public static WebApplication Create(string[] args)
     {
         var app = WebApplication.CreateBuilder(args).Build();
+
+        // /update/ serves the files of the folder named by --UpdateFolder (latest.json, installers).
+        if (app.Configuration["UpdateFolder"] is { } updateFolder)
+        {
+            app.UseStaticFiles(new StaticFileOptions
+            {
+                FileProvider = new PhysicalFileProvider(Path.GetFullPath(updateFolder)),
+                RequestPath = "/update",
+                ServeUnknownFileTypes = true
+            });
+        }
 
         app.MapPost("/license/validate", () => Results.Json(new { isValid = false, message = Refusal }));
         app.MapPost("/trial/start", () => Results.Json(new { success = false, message = Refusal }));
