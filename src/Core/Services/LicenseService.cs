@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using Apricot.Core.Models;
 using Apricot.Data;
 
@@ -92,10 +91,10 @@ public static class LicenseService
     /// </summary>
     private static async Task<T> PostAsync<T>(string route, object body)
     {
-        var options = new JsonSerializerOptions(JsonSerializerDefaults.Web);
-        using var response = await _httpClient.PostAsJsonAsync(ConfigService.GetServerUrl() + route, body, options);
+        // System.Net.Http.Json already reads and writes the server's camelCase JSON.
+        using var response = await _httpClient.PostAsJsonAsync(ConfigService.GetServerUrl() + route, body);
         response.EnsureSuccessStatusCode();
-        return await response.Content.ReadFromJsonAsync<T>(options)
+        return await response.Content.ReadFromJsonAsync<T>()
             ?? throw new InvalidOperationException($"The licence server sent an empty answer to {route}.");
     }
 

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
-using System.Text.Json;
 using Apricot.Core.Models;
 
 namespace Apricot.Core.Services;
@@ -19,8 +18,7 @@ public static class UpdateService
     /// </summary>
     public static async Task<UpdateInfo?> CheckForUpdateAsync()
     {
-        var update = await _httpClient.GetFromJsonAsync<UpdateInfo>(FeedFolderUrl + "latest.json",
-            new JsonSerializerOptions(JsonSerializerDefaults.Web));
+        var update = await _httpClient.GetFromJsonAsync<UpdateInfo>(FeedFolderUrl + "latest.json");
         return update != null && Version.TryParse(update.Version, out var latest) && latest > CurrentVersion
             ? update
             : null;
