@@ -206,7 +206,9 @@ namespace Apricot.App
             // Starts at 1 because the initial text already ends in one dot.
             _analyzingDotCount = 1;
 
-            // Start dot animation
+            // Start dot animation; a reply still pending has its timer stopped first, so only
+            // one timer drives the shared dot count.
+            _analyzingTimer?.Stop();
             _analyzingTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
             _analyzingTimer.Tick += (s, e) =>
             {
