@@ -130,7 +130,7 @@ public partial class App : System.Windows.Application
     {
         try
         {
-            var update = await Apricot.Core.Services.UpdateService.CheckForUpdateAsync();
+            var update = await UpdateService.CheckForUpdateAsync();
             if (update == null) return;
 
             // The prompt and the Shutdown call are marshalled to the UI thread through the
@@ -149,7 +149,7 @@ public partial class App : System.Windows.Application
                 {
                     // ContinueWith runs whether the update task succeeds or faults, so the app
                     // shuts down in both cases.
-                    _ = Apricot.Core.Services.UpdateService.ApplyUpdateAsync(update, null)
+                    _ = UpdateService.ApplyUpdateAsync(update, null)
                         .ContinueWith(_ => Dispatcher.Invoke(() => Shutdown()));
                 }
             });

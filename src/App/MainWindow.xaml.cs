@@ -165,13 +165,13 @@ namespace Apricot.App
                     LicenseService.StoreLicense(license);
                     AddMessage("Apricot", "🍑 You've used all your free questions! Subscribe for $19/month to keep going — unlimited questions, cancel anytime.", true);
                     ChatScrollViewer.ScrollToEnd();
-                    var paywall = new Apricot.App.PaywallWindow { };
+                    var paywall = new PaywallWindow();
                     paywall.ShowDialog();
                     // Opening the subscribe page alone does not open the key entry; the user must
                     // choose to enter a key.
-                    if (paywall.Result == Apricot.App.PaywallWindow.PaywallResult.EnteredLicenseKey)
+                    if (paywall.Result == PaywallWindow.PaywallResult.EnteredLicenseKey)
                     {
-                        var licenseWindow = new LicenseWindow { };
+                        var licenseWindow = new LicenseWindow();
                         licenseWindow.ShowDialog();
                     }
                     return;
@@ -227,17 +227,13 @@ namespace Apricot.App
 
             try
             {
-                // Captured before the await so the screenshot sent is the one attached at send
-                // time.
-                var finalScreenshot = _pendingScreenshot;
-
                 // Throttle UI updates to once every 50ms to keep things smooth
                 var lastUiUpdate = DateTime.MinValue;
 
                 var response = await _llmService.GetResponseAsync(
                     userMessage,
                     _currentConversationId,
-                    finalScreenshot,
+                    _pendingScreenshot,
                     onToken: token =>
                     {
                         // onToken may run off the UI thread, so only the buffer and timestamp are
@@ -533,12 +529,11 @@ namespace Apricot.App
 
             // MaxWidth keeps the label wrapping inside the 380-wide message bubble.
             var block = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 350 };
-            var text2 = text;
             var lastEnd = 0;
-            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(text2, @"(\*\*(.+?)\*\*|\*(.+?)\*|`(.+?)`)"))
+            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(text, @"(\*\*(.+?)\*\*|\*(.+?)\*|`(.+?)`)"))
             {
                 if (m.Index > lastEnd)
-                    block.Inlines.Add(new System.Windows.Documents.Run(text2.Substring(lastEnd, m.Index - lastEnd)));
+                    block.Inlines.Add(new System.Windows.Documents.Run(text.Substring(lastEnd, m.Index - lastEnd)));
 
                 if (m.Value.StartsWith("**"))
                 {
