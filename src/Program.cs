@@ -55,12 +55,12 @@ namespace Apricot
         {
           break;
         }
-        var p = config.AppSettings.Settings["Scripts"].Value;
+        var scriptsPath = config.AppSettings.Settings["Scripts"].Value;
         if (dir != null)
         {
-          p = Path.Combine(dir.FullName, p);
+          scriptsPath = Path.Combine(dir.FullName, scriptsPath);
         }
-        if (!Directory.Exists(p))
+        if (!Directory.Exists(scriptsPath))
         {
           break;
         }
@@ -68,15 +68,15 @@ namespace Apricot
         try
         {
           rt = new ScriptRuntime(ScriptRuntimeSetup.ReadConfiguration());
-          foreach (var fi in new DirectoryInfo(p).GetFiles())
+          foreach (var fi in new DirectoryInfo(scriptsPath).GetFiles())
           {
             ScriptEngine engine = null;
             if (rt.TryGetEngineByFileExtension(fi.Extension, out engine))
             {
               var src = engine.CreateScriptSourceFromFile(fi.FullName);
-              var com = src.Compile();
+              var compiled = src.Compile();
               // Each script gets a fresh scope, so scripts share no variables.
-              com.Execute(rt.CreateScope());
+              compiled.Execute(rt.CreateScope());
             }
           }
         }
